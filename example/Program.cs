@@ -42,8 +42,14 @@ void Frames(float seconds, Func<bool> until = null)
 
 if (mode == "join")
 {
-	if (!net.StartClient())
+	// The host may still be starting: try for up to 10 s.
+	for (var tries = 1; !net.StartClient(); tries++)
 	{
+		if (tries < 100)
+		{
+			Thread.Sleep(100);
+			continue;
+		}
 		Console.WriteLine($"No host listens on port {net.Port}.");
 		return 1;
 	}
@@ -60,7 +66,8 @@ if (mode == "join")
 if (mode == "host")
 {
 	net.StartHost();
-	Console.WriteLine($"Hosting on port {net.Port}.");
+	Console.WriteLine($"Hosting on port {net.Port}; the run starts in 3 s.");
+	Frames(3);
 }
 
 new RunData
