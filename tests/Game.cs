@@ -15,20 +15,21 @@ sealed class Game : IDisposable
 	public readonly RunData Data = new();
 	public readonly RunManager Run = new();
 	readonly TextWriter console = Console.Out;
+	readonly string folder = Directory.CreateTempSubdirectory().FullName;
 
 	public Game(string settings = "")
 	{
 		new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
 		while (Object.FindObjectOfType<HostConfigRunner>() is { } runner) Object.Destroy(runner);
-		Environment.CurrentDirectory = Directory.CreateTempSubdirectory().FullName;
+		Environment.CurrentDirectory = folder;
 		ConfigFile = Directory.CreateDirectory("BepInEx/config").FullName + "/minetro.RealmMix.cfg";
 		File.WriteAllText(ConfigFile, settings);
 		Console.SetOut(Output);
 		new Plugin().Load();
 
 		Run.verdantMeadowsConfiguration = Realm("Slime Slime", "Slime:10", "Slime:10", "Slime:8 Bee:2");
-		Run.frozenAncientsConfiguration = Realm("FrostGolem", "Golem:5", "Golem:5", "Golem:1 Cozy:1");
-		Run.pyrestormPitConfiguration = Realm("PyreWraith", "Wraith:4");
+		Run.frozenAncientsConfiguration = Realm("FrostGolem Marlin", "Golem:5", "Golem:5", "Golem:1 Cozy:1");
+		Run.pyrestormPitConfiguration = Realm("PyreWraith", "Wraith:4", "Wraith:2 Pele:2");
 		Run.astralPlanesConfiguration = Realm("Soid", "Domovoid:1 Slime:3", "Slime:2", "EnragedBattleSlime:1");
 		Run.StartRun();
 	}
@@ -77,5 +78,7 @@ sealed class Game : IDisposable
 		Object.Destroy(Run);
 		Object.Destroy(Data);
 		Console.SetOut(console);
+		Environment.CurrentDirectory = Path.GetTempPath();
+		Directory.Delete(folder, true);
 	}
 }

@@ -35,7 +35,7 @@ public class MixTests
 		WaveConfiguration.EnemyProbability.WorldSpecificVariants = true;
 		try
 		{
-			Assert.Equal("Slime 4, FrostGolem 0.83, PyreWraith 1.67, Bee 1, Cozy 0.83, Soid 1.67", game.Wave(2));
+			Assert.Equal("Slime 4, FrostGolem 0.83, PyreWraith 0.83, Bee 1, Cozy 0.83, Pele 0.83, Soid 1.67", game.Wave(2));
 		}
 		finally { WaveConfiguration.EnemyProbability.WorldSpecificVariants = false; }
 	}
@@ -45,7 +45,7 @@ public class MixTests
 	{
 		using var game = new Game(All);
 		var picks = Enumerable.Range(0, 30).Select(_ => game.Run.Configuration.EliteEnemies[1].GetRandomEnemy()).ToHashSet();
-		Assert.Subset(new HashSet<EnemyType> { EnemyType.FrostGolem, EnemyType.PyreWraith, EnemyType.Soid }, picks);
+		Assert.Subset(new HashSet<EnemyType> { EnemyType.Marlin, EnemyType.PyreWraith, EnemyType.Soid }, picks);
 		Assert.True(picks.Count > 1);
 	}
 
