@@ -43,13 +43,9 @@ void Frames(float seconds, Func<bool> until = null)
 if (mode == "join")
 {
 	// The host may still be starting: try for up to 10 s.
-	for (var tries = 1; !net.StartClient(); tries++)
+	for (var tries = 1; !net.StartClient() && tries < 100; tries++) Thread.Sleep(100);
+	if (!net.IsListening)
 	{
-		if (tries < 100)
-		{
-			Thread.Sleep(100);
-			continue;
-		}
 		Console.WriteLine($"No host listens on port {net.Port}.");
 		return 1;
 	}
@@ -70,6 +66,7 @@ if (mode == "host")
 	Frames(3);
 }
 
+// The run's choices, which the game finds in the scene
 new RunData
 {
 	SelectedWorld = Enum.Parse<World>(Option("realm", nameof(World.VerdantMeadows))),
