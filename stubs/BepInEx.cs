@@ -176,8 +176,9 @@ namespace BepInEx.Configuration
 			var definition = new ConfigDefinition(section, key);
 			if (entries.TryGetValue(definition, out var bound)) return (ConfigEntry<T>)bound;
 			var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
-			entries[definition] = entry;
+			// The file's value is taken before the entry is bound: no change event, one write.
 			if (read.Remove(definition, out var value)) entry.SetSerializedValue(value);
+			entries[definition] = entry;
 			if (SaveOnConfigSet) Save();
 			return entry;
 		}
@@ -203,6 +204,7 @@ namespace BepInEx.Configuration
 
 		internal void OnSettingChanged(ConfigEntryBase entry)
 		{
+			if (!entries.ContainsKey(entry.Definition)) return;
 			SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
 			if (SaveOnConfigSet) Save();
 		}
