@@ -324,7 +324,7 @@ internal static class MixPatches
 			// then sent to all.
 			if (__instance.__rpc_exec_stage == NetworkBehaviour.__RpcExecStage.Execute)
 				return;
-			Boss_Pick(ref bossType);
+			PickBoss(ref bossType);
 		}
 		catch (Exception e)
 		{
@@ -332,7 +332,7 @@ internal static class MixPatches
 		}
 	}
 
-	private static void Boss_Pick(ref BossType __result)
+	private static void PickBoss(ref BossType bossType)
 	{
 		try
 		{
@@ -355,8 +355,8 @@ internal static class MixPatches
 				return;
 			var picked = all[UnityEngine.Random.Range(0, all.Count)];
 			if (Plugin.LogMix.Value)
-				Plugin.Log.LogInfo($"Boss: {__result} -> {picked}");
-			__result = picked;
+				Plugin.Log.LogInfo($"Boss: {bossType} -> {picked}");
+			bossType = picked;
 		}
 		catch (Exception e)
 		{
