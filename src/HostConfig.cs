@@ -16,7 +16,7 @@ namespace RealmMix;
 /// </summary>
 internal static partial class HostConfig
 {
-    private static BepInEx.Configuration.ConfigFile cfg;
+    private static ConfigFile cfg;
     private static string messageName;
     private static string[] personal;
     private static Dictionary<string, string> whenHostLacksMod;
@@ -34,7 +34,7 @@ internal static partial class HostConfig
     private static bool overriding;
     private static bool heardFromHost;
     private static bool warnedMissing;
-    private static bool savedFlag;
+    private static bool savedAutoSave;
 
     /// <summary>
     /// True when the settings in use were sent over by the host.
@@ -59,12 +59,12 @@ internal static partial class HostConfig
         plugin.AddComponent<HostConfigRunner>();
     }
 
+    private static bool savingPersonal;
+
     /// <summary>
     /// One of the person's own settings changed while the host's were in use: write
     /// the file with the person's own values and put the host's back.
     /// </summary>
-    private static bool savingPersonal;
-
     private static void OnSettingChanged(object sender, SettingChangedEventArgs e)
     {
         try
@@ -103,7 +103,7 @@ internal static partial class HostConfig
             bool inRun = nm != null && nm.IsListening;
 
             // A connected client receives the host's settings.
-            if (inRun && !nm.IsServer && (active == null || active.Invoke()))
+            if (inRun && !nm.IsServer && (active == null || active()))
             {
                 ClientTick(nm);
                 return;
@@ -131,7 +131,7 @@ internal static partial class HostConfig
         if (Time.unscaledTime < nextSend || nm.CustomMessagingManager == null) return;
         // Sent again every 1.5 s even when nothing changed, so that players who join later also
         // get them.
-        nextSend = Time.unscaledTime + 1.5f;          // so someone who joins late also gets them
+        nextSend = Time.unscaledTime + 1.5f;
 
         var entries = new List<string>();
         foreach (var pair in cfg)
@@ -172,7 +172,7 @@ internal static partial class HostConfig
             heardFromHost = true;
             // Repeated sends that are the same as the last one are ignored, so the log is not
             // flooded every 1.5 s.
-            if (msg == lastApplied) return;            // identical → changes nothing
+            if (msg == lastApplied) return;
             lastApplied = msg;
 
             int changed = 0;
@@ -202,7 +202,7 @@ internal static partial class HostConfig
         warnedMissing = false;
         lastApplied = null;
         // the host's values must not be written into this machine's file
-        savedFlag = cfg.SaveOnConfigSet;
+        savedAutoSave = cfg.SaveOnConfigSet;
         cfg.SaveOnConfigSet = false;
     }
 
@@ -216,8 +216,7 @@ internal static partial class HostConfig
             // host updates.
             if (!originals.ContainsKey(entry)) originals[entry] = entry.GetSerializedValue();
 
-            string nowValue = entry.GetSerializedValue();
-            if (nowValue != value) entry.SetSerializedValue(value);
+            if (entry.GetSerializedValue() != value) entry.SetSerializedValue(value);
             return true;
         }
         return false;
@@ -230,7 +229,7 @@ internal static partial class HostConfig
     private static void SavePersonal()
     {
         savingPersonal = true;
-        var now = new Dictionary<BepInEx.Configuration.ConfigEntryBase, string>();
+        var now = new Dictionary<ConfigEntryBase, string>();
         try
         {
             foreach (var pair in originals)
@@ -265,12 +264,12 @@ internal static partial class HostConfig
 
         // Auto-save is restored before the save, so the file ends up with the person's own values
         // again.
-        cfg.SaveOnConfigSet = savedFlag;
+        cfg.SaveOnConfigSet = savedAutoSave;
         try { cfg.Save(); } catch { }
         Plugin.Log.LogInfo("Left the game; back to this computer's own settings.");
     }
 
-    private static readonly Dictionary<BepInEx.Configuration.ConfigEntryBase, string> originals = new();
+    private static readonly Dictionary<ConfigEntryBase, string> originals = new();
 }
 
 public class HostConfigRunner : MonoBehaviour
