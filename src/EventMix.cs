@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -51,7 +52,7 @@ internal static class EventMix
                 // Set before the table is built, so a failure while building it is not retried on
                 // every wave.
                 loggedTable = true;
-                var counts = new System.Collections.Generic.Dictionary<string, int>();
+                var counts = new Dictionary<string, int>();
                 for (int i = 0; i < list.Count; i++)
                 {
                     EventConfiguration c = list[i];
@@ -61,15 +62,15 @@ internal static class EventMix
                     // for example, "x3".
                     counts[key] = counts.TryGetValue(key, out int n) ? n + 1 : 1;
                 }
-                var parts = new System.Collections.Generic.List<string>();
+                var parts = new List<string>();
                 foreach (var p in counts) parts.Add(p.Key + " x" + p.Value);
                 Plugin.Log.LogInfo("Enemy events in the game: " + string.Join(", ", parts) + ".");
             }
 
             // events this wave already has in the selected realm
-            var used = new System.Collections.Generic.HashSet<EnemyEvent>();
+            var used = new HashSet<EnemyEvent>();
             // events of the other realms for this wave
-            var candidates = new System.Collections.Generic.List<EventConfiguration>();
+            var candidates = new List<EventConfiguration>();
 
             for (int i = 0; i < list.Count; i++)
             {
