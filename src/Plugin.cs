@@ -21,7 +21,8 @@ public class Plugin : BasePlugin
 	public override void Load()
 	{
 		Log = base.Log;
-		// Only the listed keys go through HostConfig; "Mix.Enabled" is passed with "false".
+		// The listed keys are personal and never sent; "Mix.Enabled" is "false" when the host lacks
+		// the plugin.
 		HostConfig.Init(this, Guid, new[] { "Debug.LogMix" }, new Dictionary<string, string>
 		{
 			["Mix.Enabled"] = "false"
